@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace DralaNix.Win.Pages;
+
+public partial class AgentPage : UserControl
+{
+}
