@@ -18,7 +18,7 @@ public sealed record AlnoviaConfiguration
 {
     public string ApiKey { get; init; } = "";
 
-    public AlnoviaEnvironment Environment { get; init; } = AlnoviaEnvironment.Production;
+    public AlnoviaEnvironment Environment { get; init; } = AlnoviaEnvironment.China;
 
     public uint HttpTimeoutMilliseconds { get; init; } = 15_000;
 
@@ -85,6 +85,41 @@ public sealed partial class AlnoviaClient : IDisposable
         {
             return 1;
         }
+    }
+
+    private static unsafe AlnoviaCreditBalance ReadCreditBalance(
+        nint client,
+        CancellationToken cancellationToken)
+    {
+        var balance = new alnovia_credit_balance
+        {
+            struct_size = (uint)sizeof(alnovia_credit_balance)
+        };
+
+        // The token handle must stay allocated until the native call returns, because native code
+        // polls IsCreditQueryCancelled with it during the request.
+        var tokenHandle = GCHandle.Alloc(cancellationToken);
+        try
+        {
+            var cancellation = new alnovia_request_cancellation
+            {
+                struct_size = (uint)sizeof(alnovia_request_cancellation),
+                is_cancelled = &IsCreditQueryCancelled,
+                context = (void*)GCHandle.ToIntPtr(tokenHandle)
+            };
+
+            NativeError.Check(
+                NativeMethods.alnovia_client_get_credit_balance(
+                    client,
+                    &balance,
+                    &cancellation));
+        }
+        finally
+        {
+            tokenHandle.Free();
+        }
+
+        return new AlnoviaCreditBalance(balance.current_balance);
     }
 
     public unsafe AlnoviaClient(AlnoviaConfiguration? configuration = null)

@@ -4,9 +4,9 @@ public sealed class AlnoviaException : Exception
 {
     public AlnoviaException(int result, string message, int apiCode = 0, int httpStatus = 0) : base(message)
     {
-        // Native result codes without a matching enum value map to RuntimeFailure, while Result
+        // Native result codes without a matching enum value map to InternalError, while Result
         // keeps the raw number.
-        Code = Enum.IsDefined(typeof(AlnoviaErrorCode), result) ? (AlnoviaErrorCode)result : AlnoviaErrorCode.RuntimeFailure;
+        Code = Enum.IsDefined(typeof(AlnoviaErrorCode), result) ? (AlnoviaErrorCode)result : AlnoviaErrorCode.InternalError;
         Result = result;
         ApiCode = apiCode;
         HttpStatus = httpStatus;

@@ -122,6 +122,44 @@ internal sealed partial class AlnoviaRealtime : IAlnoviaRealtimeManaging, IAsync
         handle.Free();
     }
 
+    [UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvCdecl)])]
+    private static unsafe void NotifyBeautyError(void* data, alnovia_error_info* error)
+    {
+        // Exceptions are swallowed because none may unwind into native code.
+        try
+        {
+            if (GCHandle.FromIntPtr((nint)data).Target is BeautyListener listener)
+                listener.Notify(new AlnoviaException(error->code, NativeError.Text(error->message),
+                    error->api_code, error->http_status));
+        }
+        catch { }
+    }
+
+    private static unsafe int RegisterBeautyListener(nint realtime, BeautyListener? listener)
+    {
+        // A null listener passes a null pointer, which clears the registration. Native code owns
+        // the GCHandle once the call succeeds and frees it through ReleaseBeautyListener.
+        GCHandle data = listener is null ? default : GCHandle.Alloc(listener);
+        var native = new alnovia_video_beauty_error_listener
+        {
+            struct_size = (uint)sizeof(alnovia_video_beauty_error_listener),
+            user_data = (void*)GCHandle.ToIntPtr(data),
+            on_error = &NotifyBeautyError,
+            release = &ReleaseBeautyListener,
+        };
+        try
+        {
+            NativeError.Check(NativeMethods.alnovia_realtime_set_remote_video_beauty_error_listener(
+                realtime, listener is null ? null : &native));
+        }
+        catch
+        {
+            if (data.IsAllocated) data.Free();
+            throw;
+        }
+        return 0;
+    }
+
     public Task<RealtimeMediaStream> CreateLocalCameraStreamAsync(
         VideoFormat videoFormat = default, RealtimeCamera? camera = null,
         RealtimeMicrophone? microphone = null, bool mirror = false,
@@ -537,6 +575,28 @@ internal sealed partial class AlnoviaRealtime : IAlnoviaRealtimeManaging, IAsync
         return ChangeLocalMediaAsync(() => Run(StopExternalNative));
     }
 
+    private static unsafe ExternalFrameSink BindExternalStream(nint realtime,
+        VideoFormat format, VideoFormat? videoFormat, bool hasExternalAudio)
+    {
+        var config = new alnovia_external_media_config
+        {
+            struct_size = (uint)sizeof(alnovia_external_media_config),
+            video_format = format.Native,
+            has_audio = hasExternalAudio ? 1 : 0,
+        };
+        // The processing format is optional (a null pointer when absent); native code writes the
+        // format it settled on into resolved.
+        alnovia_video_format processing = videoFormat?.Native ?? default;
+        alnovia_video_format resolved = default;
+        alnovia_encoding_config encoding = (videoFormat ?? format).NativeEncoding;
+        nint sink = 0;
+        NativeError.Check(NativeMethods.alnovia_realtime_create_external_video_stream_with_encoding(
+            realtime, &config, videoFormat is null ? null : &processing, &resolved, &sink,
+            &encoding));
+        return new ExternalFrameSink(new NativeHandle(sink, HandleKind.ExternalSink), format,
+            VideoFormat.From(resolved).WithEncoding(encoding));
+    }
+
     private static void StopExternalNative(nint value)
     {
         NativeError.Check(NativeMethods.alnovia_realtime_stop_external_video_stream(value));
@@ -674,6 +734,31 @@ internal sealed partial class AlnoviaRealtime : IAlnoviaRealtimeManaging, IAsync
         }
     }
 
+    private unsafe void SubmitInteractionCore(ReadOnlySpan<TrajectoryPoint> points,
+        double width, double height, uint videoWidth, uint videoHeight,
+        bool mirrored, VideoContentMode mode, ulong remoteRevision)
+    {
+        using NativeHandle.Lease lease = handle.Borrow();
+        // TrajectoryPoint has the same two-double layout as alnovia_point, so the span is passed
+        // in place.
+        fixed (TrajectoryPoint* first = points)
+        {
+            var frame = new alnovia_interaction_frame
+            {
+                struct_size = (uint)sizeof(alnovia_interaction_frame),
+                points = (alnovia_point*)first,
+                point_count = (nuint)points.Length,
+                view_width = width,
+                view_height = height,
+                video_width = videoWidth,
+                video_height = videoHeight,
+                content_mode = (int)mode,
+            };
+            NativeError.Check(NativeMethods.alnovia_realtime_submit_stream_interaction(
+                lease.Value, remoteRevision, &frame, mirrored ? 1 : 0));
+        }
+    }
+
     private sealed record ExternalAttachment(
         IRealtimeExternalVideoSource Source,
         ExternalFrameSink Sink, SynchronizationContext? Context);
@@ -787,7 +872,6 @@ internal sealed partial class AlnoviaRealtime : IAlnoviaRealtimeManaging, IAsync
                 // In these states the statistics and network quality are reset, so listeners do
                 // not keep showing the last session's values.
                 if (item.State is RealtimeConnectionState.Idle
-                    or RealtimeConnectionState.Error
                     or RealtimeConnectionState.Disconnecting)
                 {
                     uplinkStatisticsListener.Publish(null);
@@ -839,7 +923,7 @@ internal sealed partial class AlnoviaRealtime : IAlnoviaRealtimeManaging, IAsync
                 break;
             case RealtimeEventType.Performance:
                 performanceListener.Publish(new(
-                    item.Code == 0 ? RealtimePerformanceStatus.TooSlow
+                    item.Code == 0 ? RealtimePerformanceStatus.Limited
                         : RealtimePerformanceStatus.Recovered,
                     item.Width > 0 && item.Height > 0 && item.FramesPerSecond > 0
                         ? new VideoFormat((uint)item.Width, (uint)item.Height,
@@ -1023,6 +1107,52 @@ internal sealed partial class AlnoviaRealtime : IAlnoviaRealtimeManaging, IAsync
         // The context must be a GCHandle that wraps a boxed CancellationToken.
         var token = (CancellationToken)GCHandle.FromIntPtr(context).Target!;
         return token.IsCancellationRequested ? 1 : 0;
+    }
+
+    private unsafe RealtimeMediaStream ConnectStream(nint realtime, ulong localRevision,
+        CancellationToken cancellationToken)
+    {
+        ulong remoteRevision = 0;
+        // The boxed token stays allocated until the call returns, because native code polls
+        // IsRequestCancelled with it.
+        GCHandle token = GCHandle.Alloc(cancellationToken);
+        try
+        {
+            NativeError.Check(NativeMethods.alnovia_realtime_connect_stream_cancellable(realtime,
+                localRevision, &remoteRevision, &IsRequestCancelled,
+                (void*)GCHandle.ToIntPtr(token)));
+        }
+        finally { token.Free(); }
+        return CreateRemoteStream(realtime, remoteRevision);
+    }
+
+    /// <summary>
+    /// A local revision of 0 updates the running generation (update_only = 1) instead of starting
+    /// one for a local stream. A null context passes a null pointer.
+    /// </summary>
+    private static unsafe ulong StartStream(nint realtime, ulong localRevision,
+        GenerationContext? context, bool faceRestoration,
+        CancellationToken cancellationToken)
+    {
+        using var prompt = new Utf8(context?.Prompt);
+        using var referencePath = new Utf8(context?.ReferencePath);
+        var native = new alnovia_generation_context
+        {
+            struct_size = (uint)sizeof(alnovia_generation_context),
+            prompt = prompt.Pointer,
+            reference_path = referencePath.Pointer,
+        };
+        ulong remoteRevision = 0;
+        GCHandle token = GCHandle.Alloc(cancellationToken);
+        try
+        {
+            NativeError.Check(NativeMethods.alnovia_realtime_start_generation_cancellable(realtime,
+                localRevision, context is null ? null : &native, faceRestoration ? 1 : 0,
+                &remoteRevision, localRevision == 0 ? 1 : 0, &IsRequestCancelled,
+                (void*)GCHandle.ToIntPtr(token)));
+        }
+        finally { token.Free(); }
+        return remoteRevision;
     }
 
     internal unsafe AlnoviaVideoFrame? AcquireLocalFrame(ulong revision)

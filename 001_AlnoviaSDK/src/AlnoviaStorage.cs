@@ -60,6 +60,51 @@ internal sealed partial class AlnoviaStorage : IAlnoviaStorageManaging
     sealed record TransferCallbacks(IProgress<TransferProgress>? Progress, CancellationToken Token);
 
     /// <summary>
+    /// Either path or data is given, the other is null or empty. The callbacks handle lives only for
+    /// the native call.
+    /// </summary>
+    static unsafe UploadedFile UploadMedia(nint storage, int kind, string? path, ReadOnlyMemory<byte> data, UploadOptions options, TransferCallbacks callbacks)
+    {
+        using var nativePath = new Utf8(path);
+        using var fileName = new Utf8(options.FileName);
+        using var contentType = new Utf8(options.ContentType);
+        using var pinned = data.Pin();
+        var native = new alnovia_upload_options
+        {
+            struct_size = (uint)sizeof(alnovia_upload_options),
+            file_name = fileName.Pointer,
+            content_type = contentType.Pointer,
+            check_image_safety = options.CheckImageSafety ? 1 : 0
+        };
+        nint file = 0;
+        var context = GCHandle.Alloc(callbacks);
+        try
+        {
+            NativeError.Check(NativeMethods.alnovia_storage_upload_media(storage, nativePath.Pointer, (byte*)pinned.Pointer, (nuint)data.Length, &native, kind, &file, &ReportProgress, &IsCancelled, (void*)GCHandle.ToIntPtr(context)));
+        }
+        finally { context.Free(); }
+        // The handle owns the file before its info is read, so a failed read still releases it.
+        using var handle = new NativeHandle(file, HandleKind.UploadedFile);
+        var info = new alnovia_uploaded_file_info { struct_size = (uint)sizeof(alnovia_uploaded_file_info) };
+        NativeError.Check(NativeMethods.alnovia_uploaded_file_get_info(file, &info));
+        return new UploadedFile(NativeError.Text(info.url), NativeError.Text(info.object_key), NativeError.Text(info.etag));
+    }
+
+    static unsafe DownloadedFile DownloadMedia(nint storage, string url, string destination, TransferCallbacks callbacks)
+    {
+        using var nativeUrl = new Utf8(url);
+        using var nativeDestination = new Utf8(destination);
+        ulong bytes = 0;
+        var context = GCHandle.Alloc(callbacks);
+        try
+        {
+            NativeError.Check(NativeMethods.alnovia_storage_download_with_progress(storage, nativeUrl.Pointer, nativeDestination.Pointer, &bytes, &ReportProgress, &IsCancelled, (void*)GCHandle.ToIntPtr(context)));
+        }
+        finally { context.Free(); }
+        return new DownloadedFile(destination, bytes);
+    }
+
+    /// <summary>
     /// Called from native code during a transfer; context is a GCHandle to the TransferCallbacks of
     /// that call, so it must stay allocated until the native call returns.
     /// </summary>

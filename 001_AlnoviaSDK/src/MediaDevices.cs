@@ -43,8 +43,8 @@ public static class MediaDevices
             return read();
         }
         catch (AlnoviaException error) when (error.Code is
-            AlnoviaErrorCode.PermissionDenied or
-            AlnoviaErrorCode.NotImplemented or
+            AlnoviaErrorCode.CameraPermissionDenied or AlnoviaErrorCode.MicrophonePermissionDenied or
+            AlnoviaErrorCode.Unsupported or
             AlnoviaErrorCode.MediaError)
         {
             // Device absence is a valid empty snapshot.

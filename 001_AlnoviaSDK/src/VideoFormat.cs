@@ -91,11 +91,11 @@ internal sealed class AlnoviaMediaService : IMediaServicing
 
     public unsafe MediaSize ResolveMediaSize(MediaSize size, RealtimeMediaSource source)
     {
-        // Fixed maps to 1; Capture, Generation and Auto all map to 0.
+        // Camera maps to 1; External, Video and Image all map to 0.
         int native = source switch
         {
-            RealtimeMediaSource.Fixed => 1,
-            RealtimeMediaSource.Capture or RealtimeMediaSource.Generation or RealtimeMediaSource.Auto => 0,
+            RealtimeMediaSource.Camera => 1,
+            RealtimeMediaSource.External or RealtimeMediaSource.Video or RealtimeMediaSource.Image => 0,
             _ => throw new ArgumentOutOfRangeException(nameof(source)),
         };
         using var model = new Utf8(AlnoviaClient.GetModelIdentifier(Model));

@@ -1,5 +1,3 @@
-using Alnovia.SDK.Video.Capture;
-
 namespace Alnovia.SDK.Rendering;
 
 /// <summary>

@@ -5,6 +5,28 @@ namespace Alnovia.SDK.Runtime;
 
 internal static class RemoteMediaRegistration
 {
+    /// <summary>
+    /// A null listener clears the registration. Once the call succeeds, native code owns the
+    /// GCHandle and frees it through Release when the listener is replaced, cleared or destroyed.
+    /// </summary>
+    internal static unsafe void Set(nint realtime, Action<RealtimeMediaFrame>? listener, Action<Exception> failure)
+    {
+        GCHandle data = listener is null ? default : GCHandle.Alloc(new Context(listener, failure));
+        var native = new alnovia_remote_media_listener
+        {
+            struct_size = (uint)sizeof(alnovia_remote_media_listener),
+            user_data = (void*)GCHandle.ToIntPtr(data),
+            on_frame = &Receive,
+            release = &Release,
+        };
+        try { NativeError.Check(NativeMethods.alnovia_realtime_set_remote_media_frame_listener(realtime, listener is null ? null : &native)); }
+        catch
+        {
+            if (data.IsAllocated) data.Free();
+            throw;
+        }
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvCdecl)])]
     private static unsafe void Receive(void* userData, nint borrowed)
     {

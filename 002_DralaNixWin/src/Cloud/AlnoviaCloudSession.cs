@@ -61,12 +61,12 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
         _client = new AlnoviaClient(new AlnoviaConfiguration
         {
             ApiKey = apiKey,
-            Environment = china ? AlnoviaEnvironment.ChinaMainland : AlnoviaEnvironment.InternationalGlobal,
-            LoggerOptions = AlnoviaLoggerOptions.None,
+            Environment = china ? AlnoviaEnvironment.China : AlnoviaEnvironment.Global,
+            LoggerOptions = (uint)LogOptions.None,
         });
         _rt = _client.CreateRealtimeManager(new RealtimeConfiguration
         {
-            Model = RealtimeModel.DesktopFaceSwap,
+            Model = RealtimeModel.X2_1,
             AdaptiveQualityEnabled = adaptive,
         });
 
@@ -102,7 +102,7 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
             {
                 if (a is null) return;
                 // We can only observe our own send path.
-                DeviceLimitedChanged?.Invoke(a.Status == RealtimePerformanceStatus.Bad);
+                DeviceLimitedChanged?.Invoke(a.Status == RealtimePerformanceStatus.Limited);
             });
         }
         catch (Exception e) { PerfLog.Write("listener-fail", e.GetType().Name + " " + e.Message); }
@@ -148,8 +148,8 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
     // --- Capture pump (Local + the device-limited thumbnail) --------------
 
     static EncodingPreference Pref(TierPlan p) =>
-        p.QualityMode ? EncodingPreference.Quality
-            : p.KeepFramerate ? EncodingPreference.Smooth : EncodingPreference.Balanced;
+        p.QualityMode ? EncodingPreference.MaintainQuality
+            : p.KeepFramerate ? EncodingPreference.MaintainFramerate : EncodingPreference.Automatic;
 
     /// <summary>
     /// The rungs to offer SDK capture at: the wanted frame rate first, then
@@ -158,7 +158,7 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
     public static int[] FpsLadder(int want) =>
         new[] { want }.Concat(new[] { 15, 20, 24, 25, 30 }.Where(f => f > want)).ToArray();
 
-    async Task<RealtimeMediaStream> OpenCameraAsync(string cameraId, bool mirror, CancellationToken ct, TierPlan plan)
+    async Task<RealtimeMediaStream> OpenCameraAsync(string? cameraId, bool mirror, CancellationToken ct, TierPlan plan)
     {
         var cam = string.IsNullOrEmpty(cameraId)
             ? RealtimeCamera.SystemDefault : RealtimeCamera.Device(cameraId);
@@ -177,7 +177,7 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
             {
                 // Only the rung matching the wanted rate carries the kbps range and encoding
                 // preference. Fallback rungs use the SDK defaults, which the log line mirrors as
-                // Balanced.
+                // MaintainFramerate.
                 var fmt = fps == plan.CaptureFps
                     ? new VideoFormat(1920, 1080, (uint)fps, plan.MinKbps, plan.MaxKbps, Pref(plan))
                     : new VideoFormat(1920, 1080, (uint)fps);
@@ -186,10 +186,10 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
                 PerfLog.Write("camera", $"format=1920x1080@{fps} (want {plan.CaptureFps}) " +
                     $"kbps={(fps == plan.CaptureFps ? plan.MinKbps?.ToString() ?? "-" : "-")}.." +
                     $"{(fps == plan.CaptureFps ? plan.MaxKbps?.ToString() ?? "-" : "-")} " +
-                    $"pref={(fps == plan.CaptureFps ? Pref(plan) : EncodingPreference.Balanced)}");
+                    $"pref={(fps == plan.CaptureFps ? Pref(plan) : EncodingPreference.MaintainFramerate)}");
                 break;
             }
-            catch (AlnoviaException e) when (e.Code != AlnoviaErrorCode.CancellationError && e.Code != AlnoviaErrorCode.ResourceExhausted)
+            catch (AlnoviaException e) when (e.Code != AlnoviaErrorCode.Cancelled)
             {
                 last = e;
                 PerfLog.Write("camera-fallback", $"fps={fps} {e.Code} {e.Message}");
@@ -312,7 +312,7 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
 
     // --- Session surface --------------------------------------------------
 
-    public async Task StartPreviewAsync(string cameraId, bool mirror, CancellationToken ct)
+    public async Task StartPreviewAsync(string? cameraId, bool mirror, CancellationToken ct)
     {
         // A preview is not opened over an existing manager, whether that is a preview or a live
         // call.
@@ -336,8 +336,8 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
     /// otherwise, which is noticeably slow.
     /// </summary>
     public async Task<string> ConnectAsync(string apiKey, bool china, string imagePath,
-        string? cachedReferenceUrl, string cameraId, bool mirror,
-        TierPlan plan, CancellationToken ct)
+        string? cachedReferenceUrl, string? cameraId, bool mirror,
+        TierPlan plan, CancellationToken ct = default)
     {
         CheckKey(apiKey);
         // A running preview owns its own manager. It must be closed first, or the _rt check below
@@ -354,7 +354,7 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
             // The camera stream is opened before generation starts, and _live is set only after
             // generation has begun. Until then the pump renders the full preview instead of the
             // thumbnail.
-            await _rt.StartGenerationAsync(_stream, new AlnoviaGen(Prompt, reference), autoReconnectEnabled: false, ct);
+            await _rt.StartGenerationAsync(_stream, new AlnoviaGen(Prompt, reference), cancellationToken: ct);
             _live = true;
             await ApplyPlanAsync(plan);
             return reference;
@@ -372,11 +372,11 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
 
     static RealtimeQualityLevel Lv(int n) => n switch
     {
-        <= 1 => RealtimeQualityLevel.Level1,
-        2 => RealtimeQualityLevel.Level2,
-        3 => RealtimeQualityLevel.Level3,
-        4 => RealtimeQualityLevel.Level4,
-        _ => RealtimeQualityLevel.Balanced,
+        <= 1 => RealtimeQualityLevel.L1,
+        2 => RealtimeQualityLevel.L2,
+        3 => RealtimeQualityLevel.L3,
+        4 => RealtimeQualityLevel.L4,
+        _ => RealtimeQualityLevel.L5,
     };
 
     /// <summary>
@@ -403,13 +403,13 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
     /// never the camera, the manager, or the ticket.
     /// </summary>
     public async Task<string> SwitchPersonaAsync(string imagePath, string? cachedReferenceUrl,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         if (_rt is null || _previewOnly) throw new InvalidOperationException("还没有连接。");
         string reference = await ReferenceUrlAsync(imagePath, cachedReferenceUrl, ct);
         // This switches the reference on the existing generation. The camera stream and manager
         // stay as they are.
-        await _rt.StartGenerationAsync(new AlnoviaGen(Prompt, reference), autoReconnectEnabled: false, ct);
+        await _rt.StartGenerationAsync(new AlnoviaGen(Prompt, reference), cancellationToken: ct);
         return reference;
     }
 

@@ -22,15 +22,16 @@ public interface ICloudSession : IAsyncDisposable {
     event Action<ReadOnlyMemory<byte>, int, int>?           RemoteAudio;   // (pcm16, sampleRate, channels)
     event Action<bool>?                                     DeviceLimitedChanged;
 
-    Task StartPreviewAsync(string cameraId, bool mirror, CancellationToken ct);
+    /// <summary>A null or empty cameraId opens the system default camera.</summary>
+    Task StartPreviewAsync(string? cameraId, bool mirror, CancellationToken ct);
     Task StopPreviewAsync();
     Task<string> ConnectAsync(string apiKey, bool china, string imagePath, string? cachedReferenceUrl,
-                               string cameraId, bool mirror, TierPlan plan, CancellationToken ct);
+                               string? cameraId, bool mirror, TierPlan plan, CancellationToken ct = default);
     /// <summary>
     /// Only the persona image and cached reference URL are passed; camera, mirror and plan are not
     /// parameters here.
     /// </summary>
-    Task<string> SwitchPersonaAsync(string imagePath, string? cachedReferenceUrl, CancellationToken ct);
+    Task<string> SwitchPersonaAsync(string imagePath, string? cachedReferenceUrl, CancellationToken ct = default);
     /// <summary>
     /// Takes no CancellationToken, unlike the preview and connect calls.
     /// </summary>

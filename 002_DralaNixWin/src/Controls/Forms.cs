@@ -52,6 +52,51 @@ public class GoldSwitch : Control
     }
 }
 
+/// <summary>蓝色勾选框。</summary>
+public class BlueCheck : Control
+{
+    public static readonly StyledProperty<bool> IsCheckedProperty =
+        AvaloniaProperty.Register<BlueCheck, bool>(nameof(IsChecked), false,
+            defaultBindingMode: Avalonia.Data.BindingMode.TwoWay);
+
+    static BlueCheck()
+    {
+        AffectsRender<BlueCheck>(IsCheckedProperty);
+    }
+
+    public bool IsChecked
+    {
+        get => GetValue(IsCheckedProperty);
+        set => SetValue(IsCheckedProperty, value);
+    }
+
+    public BlueCheck()
+    {
+        Width = 16; Height = 16;
+        Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand);
+    }
+
+    protected override void OnPointerPressed(Avalonia.Input.PointerPressedEventArgs e)
+    {
+        IsChecked = !IsChecked;
+        e.Handled = true;
+    }
+
+    public override void Render(DrawingContext ctx)
+    {
+        // Checked is the blue 16 by 16 box with a white 11 by 11 check; unchecked an empty outline.
+        var rect = new Rect(0, 0, 16, 16);
+        if (!IsChecked)
+        {
+            ctx.DrawRectangle(new SolidColorBrush(Colors.White, 0.06), new Pen(new SolidColorBrush(Colors.White, 0.3), 1),
+                rect.Deflate(0.5), 4, 4);
+            return;
+        }
+        ctx.DrawRectangle(new SolidColorBrush(Color.FromUInt32(0xFF0A84FF)), null, rect, 4, 4);
+        Icon.Draw(ctx, "check", new Rect(2.5, 2.5, 11, 11), Brushes.White, 2.6);
+    }
+}
+
 /// <summary>镀金卡片容器。</summary>
 public class MetalCard : Decorator
 {

@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -15,11 +16,6 @@ namespace DralaNix.Win.Pages;
 public partial class AgentPage : UserControl
 {
     const string BlackFont = "avares://DralaNix/Assets/Fonts#Noto Sans SC Black";
-
-    public AgentPage()
-    {
-        InitializeLayout();
-    }
 
     void InitializeLayout()
     {
@@ -527,6 +523,15 @@ public partial class AgentPage : UserControl
             }
         };
     }
+
+    // ── 行视图：模板取自 AgentPage.axaml（PayoutRow 用 AgentPage.cs 的记录卡） ──
+    Control CustomerRowView() => new TemplatedControl { Template = (IControlTemplate)Resources["BindItem"]! };
+    Control RecordRowView() => Row("VipItem");
+    Control SubAgentRowView() => Row("AgentRowTemplate");
+    Control CommissionRowView() => Row("CommissionRowTemplate");
+    static Control PayoutRowView() => BuildRecordItem();
+
+    Control Row(string key) => ((IDataTemplate)Resources[key]!).Build(null)!;
 
     static Border Card(Thickness padding, Control child) =>
         new() { Classes = { "card" }, Padding = padding, Child = child };

@@ -12,7 +12,13 @@ namespace DralaNix.Win.Pages;
 public partial class AgentPage : UserControl
 {
     /// <summary>
-    /// InitializeComponent loads the paired AXAML layout; without it the page stays empty.
+    /// InitializeComponent loads the paired AXAML, which holds the row templates (BindItem, VipItem,
+    /// AgentRowTemplate, CommissionRowTemplate); InitializeLayout then builds the page in code and
+    /// sets Content, so it must run second.
     /// </summary>
-    public AgentPage() => InitializeComponent();
+    public AgentPage()
+    {
+        InitializeComponent();
+        InitializeLayout();
+    }
 }

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using DralaNix.Win.Services;
 
@@ -13,5 +14,13 @@ public partial class OverviewPage : UserControl
     {
         // Must run first: it builds the XAML tree the page depends on.
         InitializeComponent();
+        // The list templates are built in code (OverviewPage.2/.3); the lists named in the XAML take them.
+        WeekBars.ItemsPanel = BarPanel;
+        WeekBars.ItemTemplate = BarItem;
+        WeekLabels.ItemsPanel = LabelPanel;
+        WeekLabels.ItemTemplate = LabelItem;
+        History.ItemTemplate = HistoryRow;
+        Tiles.ItemsPanel = ThreeColumnPanel;
+        Tiles.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildUploadSlot());
     }
 }

@@ -5,6 +5,7 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using DralaNix.Win.Cloud;
+using DralaNix.Win.Perf;
 using DralaNix.Win.Services;
 using DralaNix.Win.ViewModels;
 using Alnovia.SDK;
@@ -15,9 +16,6 @@ public partial class StudioPage : UserControl
 {
     private MainViewModel? _vm;
     private readonly ObservableCollection<PersonaItem> _personas = new();
-    private FrameHub? _thumbHub;
-
-    public StudioPage() => InitializeComponent();
 
     protected override void OnPropertyChanged(Avalonia.AvaloniaPropertyChangedEventArgs change)
     {
@@ -43,25 +41,10 @@ public partial class StudioPage : UserControl
     // 每个形象一张画像卡
     private void RebuildPersonaCards()
     {
-        // Drop the previous frame subscription first, or each rebuild would add another handler
-        // publishing into the card textures.
-        _thumbHub?.Disconnect();
-        _thumbHub = null;
-
-        var hub = MainHub;
-        int created = 0; // 只建一个
         _personas.Clear();
         if (_vm != null)
             foreach (var p in _vm.Personas)
             {
-                // Only the first internal persona gets the live feed; later internal ones stay
-                // static, and with no hub none does.
-                if (p.IsInternal && created == 0 && hub != null)
-                {
-                    _thumbHub = hub;
-                    _thumbHub.OnFrame(b => p.FrameSource.PublishBgra(b.Bgra, b.Width, b.Height));
-                    created = 1;
-                }
                 _personas.Add(p);
             }
 
@@ -78,33 +61,22 @@ public partial class StudioPage : UserControl
 
         switch (tag)
         {
-            case "cmd:connect": _vm?.ConnectCommand.Execute(); break;
-            case "cmd:disconnect": _vm?.DisconnectCommand.Execute(); break;
-            case "cmd:capture": _vm?.CaptureCommand.Execute(); break;
-            case "cmd:camera": _vm?.CaptureCommand.Execute(); break;
-            case "cmd:show-stage": _vm?.ToggleStageCommand.Execute(); break;
-            case "cmd:recommit": _vm?.ApplyProcCommand.Execute(); break;
+            case "cmd:connect": _vm?.Execute("cmd:connect"); break;
+            case "cmd:disconnect": _ = _vm?.EndLiveAsync(); break;
+            case "cmd:capture": _vm?.Execute("cmd:camera"); break;
+            case "cmd:camera": _vm?.Execute("cmd:camera"); break;
             case "cmd:mirror": ToggleMirror(); break;
             case "cmd:upload":
                 // Fire-and-forget, so the click handler does not wait for the upload to finish.
-                _ = _vm?.UploadFileCommand.ExecuteAsync(null);
+                _ = _vm?.UploadPersonaAsync();
                 break;
-            case "cmd:perf-auto": App.Ctx.Perf.IsAuto = !App.Ctx.Perf.IsAuto; break;
-            case "cmd:perf-smooth": App.Ctx.Perf.IsAuto = false; App.Ctx.Perf.Profile = PerfProfile.Smooth; break;
-            case "cmd:perf-quality": App.Ctx.Perf.IsAuto = false; App.Ctx.Perf.Profile = PerfProfile.Quality; break;
+            case "cmd:perf-auto": _vm?.SetPerfMode(PerfMode.Auto); break;
+            case "cmd:perf-smooth": _vm?.SetPerfMode(PerfMode.Smooth); break;
+            case "cmd:perf-quality": _vm?.SetPerfMode(PerfMode.Quality); break;
             case "cmd:mic": ShowMicGuide(); break;
             default:
-                // For a tag such as "create:male", the text after the 7-character prefix picks the
-                // gender; any other text gives Auto.
-                if (tag.StartsWith("create:", StringComparison.Ordinal))
-                    _ = _vm?.CreatePersonaAsync(tag[7..] switch
-                    {
-                        "male" => AvatarGender.Male,
-                        "female" => AvatarGender.Female,
-                        _ => AvatarGender.Auto
-                    });
-                else if (tag.StartsWith("use:", StringComparison.Ordinal) && _vm != null)
-                    _ = _vm.SelectPersonaAsync(tag[4..]);
+                if (tag.StartsWith("use:", StringComparison.Ordinal) && _vm != null)
+                    _vm.SelectPersona(tag[4..]);
                 break;
         }
     }

@@ -20,6 +20,6 @@ public enum PerfTier { Low, Mid, High }
 
 /// <summary>跨平台 CPU 采样接口：各平台由调用方注入平台专属实现。</summary>
 public interface ICpuMeter {
-    /// <summary>采样当前进程 CPU 与机器总 CPU → (自身CPU%, 全局CPU%)。</summary>
-    (double selfPct, double globalPct) Sample();
+    /// <summary>采样机器总 CPU 与当前进程 CPU → (全局CPU%, 自身CPU%)。</summary>
+    (double System, double Process) Sample();
 }

@@ -89,6 +89,25 @@ public static class PerfBench
     }
     /// <summary>测速结果：核数、等价帧耗时（ms）与所选档。</summary>
     public sealed record Result(int Cores, double FrameMs, PerfTier Tier);
+
+    /// <summary>测速：n 次把一帧 1080p NV12 摄像头画面转成 720p BGRA（高档的本机预览路径），
+    /// 每帧平均耗时即等价帧耗时。第 0 次只作预热、不计时。</summary>
+    public static unsafe Result Run(int n)
+    {
+        const int w = 1920, h = 1080, dw = 1280, dh = 720;
+        var y = new byte[w * h]; var uv = new byte[w * h / 2]; var dst = new byte[dw * dh * 4];
+        var rnd = new Random(1); rnd.NextBytes(y); rnd.NextBytes(uv);
+        var sw = new Stopwatch();
+        fixed (byte* py = y, puv = uv, pd = dst)
+            for (int i = 0; i <= n; i++)
+            {
+                if (i == 1) sw.Start();
+                Pixels.YuvToBgraScaled(true, py, w, puv, w, null, 0, w, h, pd, dw * 4, dw, dh);
+            }
+        double frameMs = sw.Elapsed.TotalMilliseconds / Math.Max(1, n);
+        int cores = Environment.ProcessorCount;
+        return new Result(cores, frameMs, Pick(cores, frameMs));
+    }
 }
 
 public sealed class PerfController : IDisposable

@@ -12,6 +12,7 @@ using Avalonia.Threading;
 using DralaNix.Win.Cloud;
 using DralaNix.Win.Core;
 using DralaNix.Win.Perf;
+using Points = DralaNix.Win.Core.Points;
 
 namespace DralaNix.Win.ViewModels
 {
@@ -828,11 +829,11 @@ namespace DralaNix.Win.ViewModels
             if (e is Alnovia.SDK.AlnoviaException xe)
                 return xe.Code switch
                 {
-                    Alnovia.SDK.AlnoviaErrorCode.PermissionMicDenied => "没有麦克风权限。",
-                    Alnovia.SDK.AlnoviaErrorCode.PermissionCameraDenied => "没有摄像头权限。",
-                    Alnovia.SDK.AlnoviaErrorCode.AuthFailed => "临时凭证无效或已过期，请再点一次连接。",
-                    Alnovia.SDK.AlnoviaErrorCode.ComplianceFailed => "这张形象图没通过安全检查，请换一张。",
-                    Alnovia.SDK.AlnoviaErrorCode.RequestTimeout or Alnovia.SDK.AlnoviaErrorCode.NetworkConnectionFailed =>
+                    Alnovia.SDK.AlnoviaErrorCode.MicrophonePermissionDenied => "没有麦克风权限。",
+                    Alnovia.SDK.AlnoviaErrorCode.CameraPermissionDenied => "没有摄像头权限。",
+                    Alnovia.SDK.AlnoviaErrorCode.InvalidApiKey => "临时凭证无效或已过期，请再点一次连接。",
+                    Alnovia.SDK.AlnoviaErrorCode.UnsafeImage => "这张形象图没通过安全检查，请换一张。",
+                    Alnovia.SDK.AlnoviaErrorCode.Timeout or Alnovia.SDK.AlnoviaErrorCode.NetworkError =>
                         "网络不通或太慢，请检查网络后重试。",
                     _ => Brand.Scrub(m),
                 };
@@ -1162,7 +1163,7 @@ namespace DralaNix.Win.ViewModels
                 return d.Substring(0, 8) + "…" + d.Substring(d.Length - 4);
             }
         }
-        public string DeviceLimitText => $"每个账号最多同时绑定 {DeviceBinding.MaxDevices} 台设备";
+        public string DeviceLimitText => $"每个账号最多同时绑定 {DeviceBinding.MaxDevicesPerAccount} 台设备";
         public string IntegrityText => Integrity.Passed switch
         {
             true => "程序校验：通过",

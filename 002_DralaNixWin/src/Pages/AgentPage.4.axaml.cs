@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace DralaNix.Win.Pages;
-
-public partial class AgentPage : UserControl
-{
-}
