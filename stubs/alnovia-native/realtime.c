@@ -829,14 +829,14 @@ API int alnovia_realtime_set_remote_video_beauty(intptr_t h, const alnovia_realt
 }
 
 /* Swaps a listener under lmu, so no callback of the old one runs after its release. */
-#define SET_LISTENER(field, l, callback)                                                          \
-    GET_RT(h);                                                                                   \
+#define SET_LISTENER(field, l, callback) \
+    GET_RT(h); \
     if (l) { CHECK_SIZE(l); if (!(l)->callback) return fail(E_CONFIG, 0, #callback " is null"); } \
-    pthread_mutex_lock(&r->lmu);                                                                 \
-    __typeof__(r->field) old = r->field;                                                         \
-    if (l) r->field = *(l); else memset(&r->field, 0, sizeof r->field);                           \
-    pthread_mutex_unlock(&r->lmu);                                                               \
-    if (old.release) old.release(old.user_data);                                                 \
+    pthread_mutex_lock(&r->lmu); \
+    __typeof__(r->field) old = r->field; \
+    if (l) r->field = *(l); else memset(&r->field, 0, sizeof r->field); \
+    pthread_mutex_unlock(&r->lmu); \
+    if (old.release) old.release(old.user_data); \
     return 0
 
 API int alnovia_realtime_set_remote_media_frame_listener(intptr_t h, const alnovia_remote_media_listener *l) { SET_LISTENER(media, l, on_frame); }

@@ -135,13 +135,15 @@ API int alnovia_storage_upload_media(intptr_t h, const char *path, const uint8_t
     obj->type = strdup(o->content_type && *o->content_type ? o->content_type : types[kind_of_image]);
     obj->data = buf;
     obj->size = n;
-    pthread_mutex_lock(&store_mu);
-    obj->next = objects;
-    objects = obj;
+    pthread_mutex_lock(&store_mu); /* the same content under the same name is stored once */
+    object_t *same = objects;
+    while (same && strcmp(same->key, obj->key)) same = same->next;
+    if (!same) obj->next = objects, objects = obj;
     pthread_mutex_unlock(&store_mu);
     uploaded_t *u = malloc(sizeof *u);
     *u = (uploaded_t){ UPLOAD_MAGIC, strdup(obj->url), strdup(obj->key), strdup(obj->etag) };
     logf_(LOG_BUSINESS, 1, "uploaded %zu bytes (%s) as %s", n, obj->type, obj->key);
+    if (same) free(obj->key), free(obj->url), free(obj->etag), free(obj->type), free(obj->data), free(obj);
     *out = (intptr_t)u;
     return 0;
 }

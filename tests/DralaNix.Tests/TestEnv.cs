@@ -2,6 +2,9 @@ using System.Runtime.CompilerServices;
 using DralaNix.Server;
 using Microsoft.AspNetCore.Builder;
 
+// The app keeps its settings, personas and logs in one per-user folder; tests take turns with it.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DralaNix.Tests;
 
 /// <summary>
