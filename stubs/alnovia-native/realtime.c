@@ -168,7 +168,7 @@ static uint64_t coded_bytes(const frame_t *f, const frame_t *prev)
 
 static void remote_size(const rt_t *r, uint32_t *w, uint32_t *h)
 {
-    static const double scale[6] = { 1, 0.4, 0.55, 0.7, 0.85, 1 };
+    static const double scale[6] = { 1, 1, 0.85, 0.7, 0.55, 0.4 }; /* L1 is the best quality, L5 the lowest */
     double W = r->fmt.width, H = r->fmt.height, a = r->m->align;
     if (!W) { *w = *h = 0; return; }
     gen_size(r->m, &W, &H);
@@ -259,7 +259,7 @@ static void process(rt_t *r, int64_t now)
         uint64_t bytes = coded_bytes(f, r->last_sent), hi = r->enc.maximum_bitrate_kbps * 125ULL / fps, lo = r->enc.minimum_bitrate_kbps * 125ULL / fps;
         if (r->enc.maximum_bitrate_kbps > 0 && bytes > hi) bytes = hi;
         if (r->enc.minimum_bitrate_kbps > 0 && bytes < lo) bytes = lo;
-        r->sent_n++, r->sent_bytes += r->up_level ? bytes * (uint64_t)r->up_level / 5 : bytes;
+        r->sent_n++, r->sent_bytes += r->up_level ? bytes * (uint64_t)(6 - r->up_level) / 5 : bytes;
         swap_frame(&r->last_sent, frame_ref(f));
         if (!r->t_publish) r->t_publish = now;
     }

@@ -15,6 +15,8 @@ public static class Integrity
     /// </summary>
     public static string BuildId { get; private set; } = "";
     public static bool? Passed { get; private set; }
+    /// <summary>Raised on a background thread once the check has set Passed.</summary>
+    public static event Action? Finished;
 
     public static void OverrideForTests(bool? value) => Passed = value;
 
@@ -34,6 +36,7 @@ public static class Integrity
                 Passed = true;
             }
             catch { Passed = false; }
+            finally { Finished?.Invoke(); }
         });
     }
 }

@@ -888,6 +888,8 @@ namespace DralaNix.Win.ViewModels
                 BalanceKnown = true;
                 _peak = lb;
             }
+            // IntegrityText reads Integrity.Passed, which the background check sets later.
+            Integrity.Finished += () => Dispatcher.UIThread.Post(RaiseAll);
             RefreshLibrary();
         }
         private int _page;
@@ -1037,6 +1039,7 @@ namespace DralaNix.Win.ViewModels
             {
                 if (Set(ref _cameraOn, value))
                 {
+                    Perf.SetPreview(value);
                     Raise(nameof(CameraIcon), nameof(CamTitle), nameof(CamHint), nameof(CamButtonText),
                           nameof(CameraText), nameof(MainHub), nameof(ThumbHub), nameof(ShowPlaceholder), nameof(ShowThumb));
                 }
@@ -1106,7 +1109,7 @@ namespace DralaNix.Win.ViewModels
         public bool DeveloperMode
         {
             get => Settings.DeveloperMode;
-            set { Settings.DeveloperMode = value; Settings.Save(); Raise(nameof(DeveloperMode)); }
+            set { Settings.DeveloperMode = value; Settings.Save(); Raise(nameof(DeveloperMode)); RaiseAccount(); }
         }
 
         public bool PreferStoredKey
@@ -1520,6 +1523,8 @@ namespace DralaNix.Win.ViewModels
         {
             // The timer is disposed first so no tick runs against a meter that is being stopped.
             _timer?.Dispose(); _timer = null;
+            // Our own teardown makes the cloud report idle; it must not read as the cloud dropping.
+            _cloudGenerating = false;
             if (StopCloudSession != null)
             {
                 // Failure to stop the cloud engine is ignored so the server session and billing

@@ -224,8 +224,8 @@ public class NativeJobsTests
         Assert.True(timing!.TotalMilliseconds >= timing.SessionMilliseconds + timing.RtcJoinMilliseconds);
 
         await rt.SetUplinkQualityLevelAsync(RealtimeQualityLevel.L2);
-        await rt.SetDownlinkQualityLevelAsync(RealtimeQualityLevel.L1);
-        Assert.Equal((RealtimeQualityLevel.L2, RealtimeQualityLevel.L1), (await rt.GetUplinkQualityLevelAsync(), await rt.GetDownlinkQualityLevelAsync()));
+        await rt.SetDownlinkQualityLevelAsync(RealtimeQualityLevel.L5);
+        Assert.Equal((RealtimeQualityLevel.L2, RealtimeQualityLevel.L5), (await rt.GetUplinkQualityLevelAsync(), await rt.GetDownlinkQualityLevelAsync()));
         Assert.Equal(128u, remote.VideoTrack.VideoFormat?.Width);
 
         await rt.DisconnectAsync();
