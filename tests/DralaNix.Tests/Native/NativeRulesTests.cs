@@ -103,9 +103,15 @@ public class NativeRulesTests
         var stored = await storage.UploadImageAsync(image, "big.png");
         string destination = Path.Combine(Directory.CreateTempSubdirectory().FullName, "big.png");
         var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var download = storage.DownloadImageAsync(stored.Url, destination, new Native.SyncProgress(_ => started.TrySetResult()));
+        using var held = new ManualResetEventSlim();
+        // The transfer is held at its first report, so it cannot finish before the disposal cancels it.
+        var download = storage.DownloadImageAsync(stored.Url, destination,
+            new Native.SyncProgress(_ => { started.TrySetResult(); held.Wait(5000); }));
         await started.Task;
-        await storage.DisposeAsync();
+        var disposal = storage.DisposeAsync();
+        await Task.Delay(200);
+        held.Set();
+        await disposal;
         Assert.Equal(AlnoviaErrorCode.Cancelled, (await Assert.ThrowsAsync<AlnoviaException>(() => download)).Code);
         Assert.False(File.Exists(destination));
     }
