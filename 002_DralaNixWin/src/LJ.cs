@@ -10,7 +10,7 @@ public static class LJ
 {
     public static Color C(uint rgb) => Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
     public static Color C(uint rgb, double alpha) =>
-        Color.FromArgb((byte)Math.Round(Math.Clamp(alpha, 0, 1) * 255), (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+        Color.FromArgb((byte)Math.Round(alpha * 255), (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
 
     public static readonly Color Text = C(0xF6F1E7);
     public static readonly Color Muted = C(0xA29887);

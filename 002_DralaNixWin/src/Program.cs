@@ -9,7 +9,7 @@ internal static class Program
     public static void Main(string[] args) =>
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
 
-    /// <summary>Also used by the designer and the headless test.</summary>
+    /// <summary>Also used by the designer.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
 }

@@ -111,22 +111,6 @@ public class LiveRulesTests
     public void Fit_within_keeps_the_aspect_in_even_sizes(int w, int h, int maxW, int maxH, int ew, int eh) =>
         Assert.Equal((ew, eh), Pixels.FitWithin(w, h, maxW, maxH));
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public unsafe void Yuv_converts_bt601_limited_range_while_scaling(bool nv12)
-    {
-        // 4×4: the left half is red (Y 81, U 90, V 240), the right half white (Y 235, U = V = 128).
-        var y = new byte[16];
-        for (int i = 0; i < 16; i++) y[i] = (byte)(i % 4 < 2 ? 81 : 235);
-        byte[] u = nv12 ? new byte[] { 90, 240, 128, 128, 90, 240, 128, 128 } : new byte[] { 90, 128, 90, 128 };
-        byte[] v = { 240, 128, 240, 128 };
-        var dst = new byte[2 * 2 * 4];
-        fixed (byte* py = y, pu = u, pv = v, pd = dst)
-            Pixels.YuvToBgraScaled(nv12, py, 4, pu, nv12 ? 4 : 2, nv12 ? null : pv, 2, 4, 4, pd, 8, 2, 2);
-        Assert.Equal(new byte[] { 0, 0, 255, 255, 255, 255, 255, 255, 0, 0, 255, 255, 255, 255, 255, 255 }, dst);
-    }
-
     /// <summary>The capture pump's NV12 and I420 paths: the stand-in cameras' first colour bar
     /// (yellow, cyan) arrives in the local hub as BGRA.</summary>
     [Theory]

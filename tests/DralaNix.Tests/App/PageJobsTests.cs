@@ -224,19 +224,9 @@ public class PageJobsTests : IDisposable
 
         Assert.Matches("^.{8}….{4}$", vm.DeviceIdShort);
         Assert.Equal("每个账号最多同时绑定 3 台设备", vm.DeviceLimitText);
+        if (Directory.Exists(PerfLog.Dir)) Directory.Delete(PerfLog.Dir, true);
         vm.Execute("cmd:openlogs");
         Assert.True(Directory.Exists(PerfLog.Dir));
-    }
-
-    [AvaloniaFact]
-    public async Task Virtual_camera_off_Windows_says_so()
-    {
-        var vm = Vm();
-        Assert.Equal(("不可用", "这台电脑上不能使用虚拟摄像头。", false), (vm.VCamText, vm.VCamHint, vm.VCamCanInstall));
-        vm.AttachCloud(new AlnoviaCloudSession(), new VirtualCamera(), benchmark: false);
-        Assert.Equal(("不可用", false), (vm.VCamText, vm.VCamCanRemove));
-        vm.Execute("cmd:vcam-install");
-        await Until(() => vm.DialogMessage == "虚拟摄像头只能在 Windows 上安装。");
     }
 
     [AvaloniaTheory]

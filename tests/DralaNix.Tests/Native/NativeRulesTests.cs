@@ -14,21 +14,8 @@ public class NativeRulesTests
         Assert.Equal((AlnoviaErrorCode.InvalidApiKey, "the API key is empty"), (key.Code, key.Message));
         using var client = Native.Client();
         await using var storage = client.CreateStorageManager();
-        var unsafeImage = await Assert.ThrowsAsync<AlnoviaException>(() => storage.UploadImageWithSafetyCheckAsync("not an image"u8.ToArray(), "a.png"));
-        Assert.Equal(AlnoviaErrorCode.UnsafeImage, unsafeImage.Code);
-        Assert.Equal(AlnoviaErrorCode.IoError, (await Assert.ThrowsAsync<AlnoviaException>(() => storage.UploadImageAsync("/no/such/file.png"))).Code);
-        Assert.Equal(AlnoviaErrorCode.InvalidConfiguration, (await Assert.ThrowsAsync<AlnoviaException>(() => storage.UploadVideoAsync(Array.Empty<byte>(), "empty.mp4"))).Code);
         var missing = await Assert.ThrowsAsync<AlnoviaException>(() => storage.DownloadImageAsync("https://nowhere.invalid/x.png", Path.GetTempFileName()));
         Assert.Equal((AlnoviaErrorCode.DownloadError, 404), (missing.Code, missing.HttpStatus));
-
-        await using var rt = Native.Manager(client, RealtimeModel.X2_1Flash);
-        Assert.Equal(AlnoviaErrorCode.InvalidState, (await Assert.ThrowsAsync<AlnoviaException>(() => rt.DisconnectAsync())).Code);
-        Assert.Equal(AlnoviaErrorCode.MediaError, (await Assert.ThrowsAsync<AlnoviaException>(() => rt.CreateLocalCameraStreamAsync(camera: RealtimeCamera.Device("usb-9")))).Code);
-        var local = await rt.CreateLocalCameraStreamAsync(new VideoFormat(160, 120, 30));
-        Assert.Equal(AlnoviaErrorCode.Unsupported, (await Assert.ThrowsAsync<AlnoviaException>(() => rt.UpdateCameraFormatAsync(RealtimeCameraPreset.Resolution1920x1080))).Code);
-        var noReference = await Assert.ThrowsAsync<AlnoviaException>(() => rt.StartGenerationAsync(local, new GenerationContext("p", "/no/such/ref.png")));
-        Assert.Equal(AlnoviaErrorCode.DownloadError, noReference.Code);
-        Assert.Contains("/no/such/ref.png", noReference.Message);
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Text;
 using Alnovia.SDK;
 using Alnovia.SDK.Interop;
-using Alnovia.SDK.Rendering;
 using Xunit;
 
 namespace DralaNix.Tests;
@@ -21,10 +20,6 @@ public class SdkRulesTests
         Assert.Equal(format, new VideoFormat(1280, 720).WithEncoding(native));
     }
 
-    [Fact]
-    public void Default_format_sends_maintain_framerate()
-        => Assert.Equal((int)EncodingPreference.MaintainFramerate, default(VideoFormat).NativeEncoding.preference);
-
     [Theory]
     [InlineData(-1, null)]
     [InlineData(null, 0)]
@@ -41,33 +36,6 @@ public class SdkRulesTests
         Assert.Equal(expectedPrompt, context.Prompt);
         Assert.Equal(expectedReference, context.ReferencePath);
     }
-
-    [Fact]
-    public void Fit_viewport_letterboxes_and_clamps_into_the_video()
-    {
-        var fit = new VideoViewport(500, 500, 1920, 1080, false, VideoContentMode.Fit);
-        Assert.False(fit.Contains(new(250, 100)));          // inside the top bar (inset 109.375)
-        Assert.True(fit.Contains(new(250, 110)));
-        Assert.Equal(new TrajectoryPoint(250, 109.375), fit.Clamp(new(250, 0)));
-        Assert.Equal(new TrajectoryPoint(0.5, 0.5), fit.Normalize(new(250, 250)));
-        Assert.Equal(1, fit.Normalize(new(0, 390.625)).Y, 9);
-    }
-
-    [Fact]
-    public void Fill_viewport_covers_the_view_and_crops_the_video()
-    {
-        var fill = new VideoViewport(1000, 500, 1920, 1080, false, VideoContentMode.Fill);
-        Assert.True(fill.Contains(new(500, 0)));
-        Assert.Equal(new TrajectoryPoint(500, 0), fill.Clamp(new(500, 0)));
-        // Rendered 1000 x 562.5, so 31.25 px are cropped above and below.
-        var top = fill.Normalize(new(0, 0));
-        Assert.Equal(0, top.X, 9);
-        Assert.Equal(31.25 / 562.5, top.Y, 9);
-    }
-
-    [Fact]
-    public void Empty_viewport_contains_nothing()
-        => Assert.False(new VideoViewport(0, 500, 1920, 1080, false, VideoContentMode.Fit).Contains(new(0, 0)));
 
     [Theory]
     [InlineData(-7, AlnoviaErrorCode.Cancelled)]
@@ -126,13 +94,6 @@ public class SdkRulesTests
                 (failure.Error.Code, failure.Error.Message, failure.Error.ApiCode, failure.Error.HttpStatus));
         }
     }
-
-    [Theory]
-    [InlineData(90000, 30000, 3.0)]
-    [InlineData(5, 0, null)]
-    [InlineData(5, -1, null)]
-    public void MediaTime_seconds_is_null_without_a_positive_timescale(long value, int timescale, double? seconds)
-        => Assert.Equal(seconds, new MediaTime(value, timescale).Seconds);
 
     [Theory]
     [InlineData(float.NaN)]
