@@ -15,8 +15,8 @@ internal readonly record struct VideoViewport(
     internal bool IsValid => Width > 0 && Height > 0 && VideoWidth > 0 && VideoHeight > 0;
 
     /// <summary>
-    /// Letterbox margins in Fit mode. Example: a 500x500 view with 1920x1080 video gives scale
-    /// 0.2604, rendered 500x281.25, inset (0, 109.375).
+    /// Letterbox margins in Fit mode. Example: a 1000x500 view with 1920x1080 video gives scale
+    /// 0.2604, rendered 1000x281.25, inset (0, 109.375).
     /// </summary>
     private (double X, double Y) Inset
     {
