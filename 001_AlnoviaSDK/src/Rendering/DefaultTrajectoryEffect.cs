@@ -41,9 +41,10 @@ internal sealed class DefaultTrajectoryEffect
     Stroke stroke = new(head.Center, point, now);
     double dx = point.X - head.Center.X;
     double dy = point.Y - head.Center.Y;
-    // Steps shorter than half a unit (squared distance 0.25) are dropped, but the head still moves
-    // so small steps add up.
-    if (dx * dx + dy * dy >= 0.25) strokes.Add(stroke);
+    // Steps shorter than half a unit (squared distance 0.25) are dropped and the head stays, so
+    // small steps add up until they make a stroke.
+    if (dx * dx + dy * dy < 0.25) return;
+    strokes.Add(stroke);
     Head = head with { Center = point };
   }
 

@@ -317,11 +317,16 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
         // A preview is not opened over an existing manager, whether that is a preview or a live
         // call.
         if (_rt is not null) return;
-        // Preview is a local feature: it opens its own manager just for the camera.
-        await OpenManagerAsync("tk-local-preview-only", false, adaptive: true);
-        _previewOnly = true;
-        _live = false;
-        _stream = await OpenCameraAsync(cameraId, mirror, ct, PerfState.Plan);
+        // Preview is a local feature: it opens its own manager just for the camera. A failure
+        // tears it down again, so neither a later preview nor a connect finds it open.
+        try
+        {
+            await OpenManagerAsync("tk-local-preview-only", false, adaptive: true);
+            _previewOnly = true;
+            _live = false;
+            _stream = await OpenCameraAsync(cameraId, mirror, ct, PerfState.Plan);
+        }
+        catch { await TeardownAsync(); throw; }
     }
 
     public async Task StopPreviewAsync()
@@ -346,9 +351,9 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
         if (_rt is not null) throw new InvalidOperationException("已经连接了。");
         _live = false;
 
-        await OpenManagerAsync(apiKey, china, plan.SdkAdaptive);
         try
         {
+            await OpenManagerAsync(apiKey, china, plan.SdkAdaptive);
             _stream = await OpenCameraAsync(cameraId, mirror, ct, plan);
             string reference = await ReferenceUrlAsync(imagePath, cachedReferenceUrl, ct);
             // The camera stream is opened before generation starts, and _live is set only after
@@ -361,8 +366,8 @@ public sealed class AlnoviaCloudSession : ICloudSession, IAsyncDisposable
         }
         catch
         {
-            // Any failure after the manager opens tears everything down, so a later ConnectAsync
-            // does not hit the "already connected" check.
+            // Any failure, opening the manager included, tears everything down, so a later
+            // ConnectAsync does not hit the "already connected" check.
             await TeardownAsync();
             throw;
         }

@@ -47,7 +47,7 @@ public sealed class VirtualCamera : IDisposable
 
     /// <summary>全机共享的安装目录，regsvr32 登记的是这里的副本。</summary>
     static string InstalledDir => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DralaNix", "vcam");
+        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DralaNix", "vcam");
 
     /// <summary>装：拷到安装目录再 regsvr32；卸：regsvr32 /u。都需要管理员授权。</summary>
     public static async Task<(bool ok, string message)> InstallAsync() => await RunElevatedAsync(register: true);

@@ -21,7 +21,7 @@ public static class Points
     /// minute are raised to 1.
     /// </summary>
     public static double Used(double seconds, double perMinute = PerMinute) =>
-        Math.Max(0, seconds) * Math.Max(perMinute, 1) / LowBalanceThreshold;
+        Math.Max(0, seconds) * Math.Max(perMinute, 1) / 60.0;
 
     /// <summary>
     /// Example: 90 points at 30/min is 3 minutes. A negative balance reads as 0.

@@ -291,10 +291,12 @@ namespace DralaNix.Win.ViewModels
         private void ForceLogout(string reason)
         {
             // The timer and meter are stopped synchronously, and the server session is not
-            // stopped. The token is already rejected, so a stop call would fail anyway.
+            // stopped. The token is already rejected, so a stop call would fail anyway. A live
+            // cloud session is stopped in the background so it does not keep streaming.
             _timer?.Dispose();
             _timer = null;
             if (_meter.Running) _meter.Stop();
+            if (Phase == Phase.Live) { _cloudGenerating = false; _ = StopCloudSession?.Invoke(); }
             Phase = Phase.Preview;
             // The id is dropped so later heartbeats and EndServerSessionAsync do nothing for this
             // session.
@@ -1235,6 +1237,7 @@ namespace DralaNix.Win.ViewModels
                     DeleteCommand = new RelayCommand(_ => DeletePersona(id)),
                 });
             }
+            var old = Personas;
             Personas = result;
             // If the saved selection no longer exists, the first portrait is selected and saved.
             // An empty library selects nothing.
@@ -1257,6 +1260,8 @@ namespace DralaNix.Win.ViewModels
                 .Concat(new[] { new PersonaItem { IsUpload = true, Name = "新建" } }).ToList();
             Raise(nameof(Personas), nameof(LibraryTiles), nameof(OverviewTiles), nameof(PersonaName), nameof(PersonaCount),
                   nameof(PersonaCountText), nameof(LibraryTotalText), nameof(LibraryCountText));
+            // The previous tiles' bitmaps are released once nothing is bound to them.
+            foreach (var p in old) p.Image?.Dispose();
         }
         public void SelectPersona(string id)
         {

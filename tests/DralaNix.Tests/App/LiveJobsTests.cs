@@ -224,6 +224,21 @@ public class LiveJobsTests
     }
 
     [AvaloniaFact]
+    public async Task A_session_lost_while_live_logs_out_stops_the_cloud_and_the_next_login_connects_again()
+    {
+        await using var r = await StartAsync();
+        await r.GoLiveAsync();
+        r.Store.Logout(r.Vm.Auth.Token!);
+        await r.Vm.HeartbeatNowAsync();
+
+        Assert.Equal(("请先登录。", Phase.Preview), (r.Vm.LoginError, r.Vm.Phase));
+        Assert.True(await Until(() => !r.Cloud.Remote.HasFrame && !r.Vm.CameraOn));
+        r.Vm.LoginPassword = "customer-pass";
+        await r.Vm.LoginAsync();
+        await r.GoLiveAsync();
+    }
+
+    [AvaloniaFact]
     public async Task A7_selecting_another_persona_while_live_switches_it_on_the_running_call()
     {
         await using var r = await StartAsync();
